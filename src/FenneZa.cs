@@ -162,7 +162,7 @@ public sealed class NR_EngineAudioSequence : PartModule
         ignitionSource.dopplerLevel = 0f;
         ignitionSource.minDistance = 8f;
         // Keeps maxDistance no smaller than minDistance.
-        ignitionSource.maxDistance = Mathf.Max(8f, maxVolumeDistance);
+        ignitionSource.maxDistance = Mathf.Max(ignitionSource.minDistance, maxVolumeDistance);
         ignitionSource.rolloffMode = AudioRolloffMode.Logarithmic;
         ignitionSource.ignoreListenerPause = false;
     }
